@@ -97,7 +97,7 @@ public partial class App : Application
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
             tray?.Dispose();
-            PerformanceTrace.Write("tray-startup-fault", 0, 0, 0, exceptionType: exception.GetType().Name);
+            PerformanceTrace.Write("tray-startup-fault", 0, 0, 0, outcome: exception.GetType().Name);
             main.Show();
             main.SetBackgroundUnavailable();
             return;
@@ -112,7 +112,7 @@ public partial class App : Application
         try { await main.StartResidentAsync(); }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            PerformanceTrace.Write("resident-startup-fault", 0, 0, 0, exceptionType: exception.GetType().Name);
+            PerformanceTrace.Write("resident-startup-fault", 0, 0, 0, outcome: exception.GetType().Name);
             main.ShowController();
         }
     }

@@ -598,7 +598,7 @@ public partial class MainWindow : Window
                 _targetVersion,
                 0,
                 snapshot.DocumentVersion,
-                detail: observation.Kind + (observation.Confirmed ? "-confirmed" : string.Empty));
+                outcome: observation.Kind + (observation.Confirmed ? "-confirmed" : string.Empty));
         }
         // In automatic mode a disconnect triggers reconnection, so its message replaces the
         // manual-reconnect text set above.
@@ -1428,7 +1428,7 @@ public partial class MainWindow : Window
         var snapshot = _tracking.InvalidateObservation(MonotonicClock.Now);
         UpdateStatus(snapshot);
         PresentSnapshot(snapshot);
-        PerformanceTrace.Write("order-change-signal", _targetVersion, detail: "uia-event");
+        PerformanceTrace.Write("order-change-signal", _targetVersion, outcome: "uia-event");
         if (!_scanRunning)
         {
             _ = TickAsync();
@@ -1693,7 +1693,7 @@ public partial class MainWindow : Window
                 targetVersion,
                 response.RequestId,
                 snapshot.DocumentVersion,
-                detail: observation.ToString());
+                outcome: observation.ToString());
             if (response.ScopeMissing)
             {
                 _statusDetail = response.ErrorCode is "scope-ambiguous" or "region-ambiguous"
@@ -1755,7 +1755,7 @@ public partial class MainWindow : Window
                     targetVersion,
                     confirmation.RequestId,
                     snapshot.DocumentVersion,
-                    detail: confirmedObservation.ToString());
+                    outcome: confirmedObservation.ToString());
                 UpdateStatus(snapshot);
                 PresentSnapshot(snapshot);
             }
@@ -1825,7 +1825,7 @@ public partial class MainWindow : Window
             // replayed for a later scan.
             cancellation.ThrowIfCancellationRequested();
             _lookupCache.Put(order, result, MonotonicClock.Now);
-            PerformanceTrace.Write("order-lookup", _targetVersion, detail: result.Status.ToString());
+            PerformanceTrace.Write("order-lookup", _targetVersion, outcome: result.Status.ToString());
         }
         switch (result.Status)
         {

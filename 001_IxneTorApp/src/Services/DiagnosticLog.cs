@@ -5,6 +5,12 @@ using System.Text.Json;
 
 namespace IxneTor.App.Services;
 
+internal enum DiagnosticEvent
+{
+    Started, WindowCreated, WindowShown, WindowClosed, WindowFailed, NavigationStarted, NavigationReady,
+    NavigationFailed, RuntimeMissing, LinkStateChanged
+}
+
 /// <summary>Allow-listed local diagnostics (≤256 KiB) without payloads.</summary>
 internal sealed class DiagnosticLog
 {

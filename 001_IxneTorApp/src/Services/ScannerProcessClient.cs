@@ -92,13 +92,13 @@ internal sealed class ScannerSession(
             PerformanceTrace.Write(
                 "read", request.TargetVersion, request.RequestId, 0,
                 response.ReadMs,
-                id: response.RegionRead
+                outcome: response.RegionRead
                     ? response.CacheHit ? "cached-region" : "region"
                     : "window-fallback");
             PerformanceTrace.Write(
                 "scan-completed", request.TargetVersion, request.RequestId, 0,
                 watch.Elapsed.TotalMilliseconds,
-                id: response.ErrorCode ?? (response.Truncated
+                outcome: response.ErrorCode ?? (response.Truncated
                     ? "incomplete" : "complete"));
             return response;
         }
@@ -109,7 +109,7 @@ internal sealed class ScannerSession(
             PerformanceTrace.Write(
                 "worker-recovery", request.TargetVersion,
                 request.RequestId, 0, watch.Elapsed.TotalMilliseconds,
-                id: "worker-start-timeout");
+                outcome: "worker-start-timeout");
             return Failure("worker-start-timeout", request);
         }
         catch (OperationCanceledException)
@@ -123,7 +123,7 @@ internal sealed class ScannerSession(
             PerformanceTrace.Write(
                 "worker-recovery", request.TargetVersion,
                 request.RequestId, 0, watch.Elapsed.TotalMilliseconds,
-                id: "provider-timeout");
+                outcome: "provider-timeout");
             return Failure("provider-timeout", request);
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
@@ -132,7 +132,7 @@ internal sealed class ScannerSession(
             PerformanceTrace.Write(
                 "worker-recovery", request.TargetVersion,
                 request.RequestId, 0, watch.Elapsed.TotalMilliseconds,
-                id: "worker-failed");
+                outcome: "worker-failed");
             return Failure("worker-failed", request);
         }
         finally
@@ -245,7 +245,7 @@ internal sealed class ScannerSession(
     static ScanResponse Failure(string code, ScanRequest request) =>
         new(false, false, Array.Empty<string>(), Array.Empty<ScanControl>(),
             code, 0, false, request.RequestId, request.TargetVersion,
-            request.WindowHandle, CacheHit: false, RegionRead: false, 0, 0);
+            request.WindowHandle, RegionRead: false, CacheHit: false, 0, 0);
 
     public void Dispose()
     {

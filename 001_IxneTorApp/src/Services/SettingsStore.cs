@@ -7,6 +7,11 @@ using IxneTor.Core;
 namespace IxneTor.App.Services;
 
 /// <summary>
+/// The WMS the workstation packs from, taken from the name entered at first start.
+/// </summary>
+public enum WmsMode { ShipHero, General }
+
+/// <summary>
 /// Settings live under the local application data folder. Every write goes to a temporary file
 /// first and is then moved into place.
 /// </summary>

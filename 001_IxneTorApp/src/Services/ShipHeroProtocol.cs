@@ -1,5 +1,10 @@
+using System.Security.Cryptography;
+using System.Text;
+
 namespace IxneTor.App.Services;
 
+/// <summary>One message of the page script, sent as camelCase JSON.</summary>
+internal sealed record ShipHeroMessage(int Protocol, string PageId, long Sequence, long Revision, string Kind, string[] Urls, bool Confirmed);
 internal sealed record ShipHeroObservation(string Kind, IReadOnlyList<string> Urls, bool Confirmed = false, long Revision = 0);
 internal sealed class ShipHeroProtocol
 {
@@ -9,7 +14,12 @@ internal sealed class ShipHeroProtocol
     long _sequence, _revision;
     string? _signature;
     bool _candidateSeen;
+    public const int MaxPayloadBytes = 64 * 1024;
     public ShipHeroProtocol(IxneTor.Core.ViewerUrlPolicy policy) => this.policy = policy;
+
+    /// <summary>The RFC 6455 Sec-WebSocket-Accept value for a client's key.</summary>
+    public static string WebSocketAccept(string key) =>
+        Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
     public bool TryAccept(ShipHeroMessage message, out ShipHeroObservation? observation)
     {
         observation = null;

@@ -4,6 +4,16 @@ using Microsoft.Win32;
 
 namespace IxneTor.App.Services;
 
+/// <summary>
+/// Where the sign-in entry is kept: the current user's Run key, or a store a caller hands in.
+/// </summary>
+public interface IStartupValueStore
+{
+    string? Get(string name);
+    void Set(string name, string value);
+    void Remove(string name);
+}
+
 public static class SignInStartup
 {
     public const string ValueName = "QuadadorWorkstation", RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
@@ -36,7 +46,7 @@ public static class SignInStartup
             if (!string.Equals(store.Get(ValueName), expected, StringComparison.Ordinal)) store.Set(ValueName, expected);
             return string.Equals(store.Get(ValueName), expected, StringComparison.Ordinal);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SecurityException or ArgumentException) { PerformanceTrace.Write("sign-in-startup-fault", 0, 0, 0, reason: ex.GetType().Name); return false; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SecurityException or ArgumentException) { PerformanceTrace.Write("sign-in-startup-fault", 0, 0, 0, outcome: ex.GetType().Name); return false; }
     }
     /// <summary>
     /// Turning the preference off removes only an entry that points at this executable, which
@@ -54,6 +64,6 @@ public static class SignInStartup
             if (string.Equals(store.Get(ValueName), expected, StringComparison.OrdinalIgnoreCase)) store.Remove(ValueName);
             return !string.Equals(store.Get(ValueName), expected, StringComparison.OrdinalIgnoreCase);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SecurityException) { PerformanceTrace.Write("sign-in-startup-fault", 0, 0, 0, reason: ex.GetType().Name); return false; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SecurityException) { PerformanceTrace.Write("sign-in-startup-fault", 0, 0, 0, outcome: ex.GetType().Name); return false; }
     }
 }

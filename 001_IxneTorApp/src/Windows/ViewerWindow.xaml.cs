@@ -148,7 +148,7 @@ public partial class ViewerWindow : Window
         Show();
         RestoreMinimizedPreview();
         DiagnosticLog.Current.Write(DiagnosticEvent.WindowShown);
-        PerformanceTrace.Write("window-shown", documentVersion: DocumentVersion);
+        PerformanceTrace.Write("window-shown", document: DocumentVersion);
         if (firstShow) PlaceCentered(MainWindow.SelectedTargetHandle);
     }
 
@@ -161,7 +161,7 @@ public partial class ViewerWindow : Window
     {
         if (!IsVisible) return;
         Hide();
-        PerformanceTrace.Write("window-hidden", documentVersion: DocumentVersion);
+        PerformanceTrace.Write("window-hidden", document: DocumentVersion);
     }
 
     /// <summary>
@@ -339,8 +339,8 @@ public partial class ViewerWindow : Window
         using var state = JsonDocument.Parse(outer.RootElement.GetString()!);
         if (!state.RootElement.GetProperty("valid").GetBoolean()) return false;
         _activeNavigationId = retained.NavigationId;
-        PerformanceTrace.Write("document-reused", documentVersion: DocumentVersion,
-            elapsedMs: Stopwatch.GetElapsedTime(_navigationStarted).TotalMilliseconds);
+        PerformanceTrace.Write("document-reused", document: DocumentVersion,
+            durationMs: Stopwatch.GetElapsedTime(_navigationStarted).TotalMilliseconds);
         if (state.RootElement.GetProperty("bridge").GetBoolean()) RequestCurrentFrameContext();
         else CompleteDocument(frameReady: false);
         return true;
@@ -380,7 +380,7 @@ public partial class ViewerWindow : Window
             DiagnosticLog.Current.Write(DiagnosticEvent.NavigationStarted);
             _navigationStarted = Stopwatch.GetTimestamp();
             PerformanceTrace.Write(mayRestore ? "document-resume-started" : "navigation-started",
-                documentVersion: DocumentVersion, firstLoad: _orderLoads++ == 0);
+                document: DocumentVersion, first: _orderLoads++ == 0);
             _loadTimeout.Start();
             ShowViewer();
             if (!_initialized) await (_initializationTask ??= InitializeCoreAsync());
@@ -388,8 +388,8 @@ public partial class ViewerWindow : Window
             if (mayRestore && await TryRestoreDocumentAsync(retained, safeUrl, generation)) return;
             if (_closed || generation != _urlGeneration) return;
             if (mayRestore)
-                PerformanceTrace.Write("navigation-started", documentVersion: DocumentVersion, firstLoad: false,
-                    code: "retained-document-rejected");
+                PerformanceTrace.Write("navigation-started", document: DocumentVersion, first: false,
+                    outcome: "retained-document-rejected");
             string compact = ViewerPresentation.CompactUrl(safeUrl);
             if (string.Equals(WebView.Source?.AbsoluteUri, compact, StringComparison.Ordinal))
                 WebView.CoreWebView2.Reload();
@@ -458,7 +458,7 @@ public partial class ViewerWindow : Window
 })();
 """);
         _initialized = true;
-        PerformanceTrace.Write("webview-initialized", elapsedMs: Stopwatch.GetElapsedTime(started).TotalMilliseconds);
+        PerformanceTrace.Write("webview-initialized", durationMs: Stopwatch.GetElapsedTime(started).TotalMilliseconds);
     }
 
     private bool _assetWarmupScheduled;
@@ -505,8 +505,8 @@ public partial class ViewerWindow : Window
         WebView.CoreWebView2.DOMContentLoaded += (_, args) =>
         {
             if (_closed || _url is null || args.NavigationId != _activeNavigationId) return;
-            PerformanceTrace.Write("dom-content-loaded", documentVersion: DocumentVersion,
-                elapsedMs: Stopwatch.GetElapsedTime(_navigationStarted).TotalMilliseconds);
+            PerformanceTrace.Write("dom-content-loaded", document: DocumentVersion,
+                durationMs: Stopwatch.GetElapsedTime(_navigationStarted).TotalMilliseconds);
         };
     }
 
@@ -516,12 +516,12 @@ public partial class ViewerWindow : Window
         _assetWarmupScheduled = true;
         _assetWarmupActive = true;
         _assetWarmupStarted = Stopwatch.GetTimestamp();
-        PerformanceTrace.Write("asset-warmup-started", code: "public-resources:9");
+        PerformanceTrace.Write("asset-warmup-started", outcome: "public-resources:9");
         try { WebView.CoreWebView2.Navigate(AssetWarmupUrl); }
         catch (Exception error)
         {
             _assetWarmupActive = false;
-            PerformanceTrace.Write("asset-warmup-failed", code: error.GetType().Name);
+            PerformanceTrace.Write("asset-warmup-failed", outcome: error.GetType().Name);
         }
     }
 
@@ -538,7 +538,7 @@ public partial class ViewerWindow : Window
         if (_assetWarmupNavigation == 0 || args.NavigationId != _assetWarmupNavigation) return false;
         _assetWarmupActive = false;
         PerformanceTrace.Write(args.IsSuccess ? "asset-warmup-document-loaded" : "asset-warmup-failed",
-            elapsedMs: Stopwatch.GetElapsedTime(_assetWarmupStarted).TotalMilliseconds);
+            durationMs: Stopwatch.GetElapsedTime(_assetWarmupStarted).TotalMilliseconds);
         return true;
     }
 
@@ -557,8 +557,8 @@ public partial class ViewerWindow : Window
         };
         WebView.CoreWebView2.ProcessFailed += (_, args) =>
         {
-            PerformanceTrace.Write("webview-process-failed", documentVersion: DocumentVersion,
-                code: args.ProcessFailedKind.ToString());
+            PerformanceTrace.Write("webview-process-failed", document: DocumentVersion,
+                outcome: args.ProcessFailedKind.ToString());
             FailNavigation(code: "process-failed");
         };
         WebView.CoreWebView2.WebMessageReceived += WebMessageReceived;
@@ -593,7 +593,7 @@ public partial class ViewerWindow : Window
             {
                 _navigationStarted = Stopwatch.GetTimestamp();
                 _orderLoads++;
-                PerformanceTrace.Write("navigation-started", documentVersion: DocumentVersion, firstLoad: false, code: "browser-reload");
+                PerformanceTrace.Write("navigation-started", document: DocumentVersion, first: false, outcome: "browser-reload");
                 NavigationLoading?.Invoke(_url);
             }
             _loadTimeout.Stop();
@@ -611,9 +611,9 @@ public partial class ViewerWindow : Window
         if (e.IsSuccess && _httpErrorStatusCode is null
             && ViewerPresentation.MatchesDocument(_policy, WebView.Source?.AbsoluteUri, _url))
         {
-            PerformanceTrace.Write("navigation-completed", documentVersion: DocumentVersion,
-                elapsedMs: Stopwatch.GetElapsedTime(_navigationStarted).TotalMilliseconds,
-                firstLoad: _orderLoads == 1);
+            PerformanceTrace.Write("navigation-completed", document: DocumentVersion,
+                durationMs: Stopwatch.GetElapsedTime(_navigationStarted).TotalMilliseconds,
+                first: _orderLoads == 1);
             _ = RecordBrowserTimingAsync(generation, e.NavigationId, DocumentVersion);
             try
             {
@@ -670,11 +670,11 @@ public partial class ViewerWindow : Window
             if (_closed || generation != _urlGeneration || navigation != _activeNavigationId || document != DocumentVersion) return;
             using var outer = JsonDocument.Parse(value);
             using var timing = JsonDocument.Parse(outer.RootElement.GetString()!);
-            PerformanceTrace.Write("page-response-start", documentVersion: document, elapsedMs: timing.RootElement.GetProperty("response").GetDouble());
-            PerformanceTrace.Write("page-dom-complete", documentVersion: document, elapsedMs: timing.RootElement.GetProperty("dom").GetDouble());
-            PerformanceTrace.Write("public-assets-slowest", documentVersion: document,
-                elapsedMs: timing.RootElement.GetProperty("slowest").GetDouble(),
-                code: "count:" + timing.RootElement.GetProperty("assets").GetInt32());
+            PerformanceTrace.Write("page-response-start", document: document, durationMs: timing.RootElement.GetProperty("response").GetDouble());
+            PerformanceTrace.Write("page-dom-complete", document: document, durationMs: timing.RootElement.GetProperty("dom").GetDouble());
+            PerformanceTrace.Write("public-assets-slowest", document: document,
+                durationMs: timing.RootElement.GetProperty("slowest").GetDouble(),
+                outcome: "count:" + timing.RootElement.GetProperty("assets").GetInt32());
         }
         catch (Exception error) when (error is not OutOfMemoryException) { }
     }
@@ -687,8 +687,8 @@ public partial class ViewerWindow : Window
         _documentReady = true;
         _navigationFailed = false;
         VerifiedFrameReady = frameReady;
-        PerformanceTrace.Write(frameReady ? "3d-ready" : "legacy-document-ready", documentVersion: DocumentVersion,
-            elapsedMs: Stopwatch.GetElapsedTime(_navigationStarted).TotalMilliseconds, firstLoad: _orderLoads == 1);
+        PerformanceTrace.Write(frameReady ? "3d-ready" : "legacy-document-ready", document: DocumentVersion,
+            durationMs: Stopwatch.GetElapsedTime(_navigationStarted).TotalMilliseconds, first: _orderLoads == 1);
         DiagnosticLog.Current.Write(DiagnosticEvent.NavigationReady);
         if (!_checkingOrder) StatusText.Text = "Preview open";
         NavigationReady?.Invoke(_url);
