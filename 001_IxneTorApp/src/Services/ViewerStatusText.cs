@@ -28,6 +28,6 @@ internal static class ViewerStatusText
             status.StartsWith("Scan incomplete", StringComparison.Ordinal) ||
             status.StartsWith("Read fault", StringComparison.Ordinal))
             return "Could not read this order";
-        return snapshot.Mode == ViewerMode.Home ? "Open a packing order" : "Open a packing link";
+        return snapshot.Mode == ViewerMode.Automatic ? "Open a packing order" : "Open a packing link";
     }
 }

@@ -90,13 +90,13 @@ public partial class ViewerWindow : Window
         if (_closed) return;
         StatusText.Text = ShieldStatusText.Text = ViewerStatusText.For(state);
         DocumentVersion = state.DocumentVersion;
-        _checkingOrder = _keepWindowWhileChecking && state.Mode == ViewerMode.ActiveOrder && state.Url is not null && state.Url == _url && ViewerStatusText.IsChecking(state.Status);
+        _checkingOrder = _keepWindowWhileChecking && state.Mode == ViewerMode.Automatic && state.Url is not null && state.Url == _url && ViewerStatusText.IsChecking(state.Status);
         SetInteractionBlocked(state.InteractionBlocked || !_documentReady);
         RetryButton.IsEnabled = _url != null;
         CopyButton.IsEnabled = _url != null;
         RetryButton.Visibility = CopyButton.Visibility = state.Status.Contains("Load failed", StringComparison.Ordinal)
             ? Visibility.Visible : Visibility.Collapsed;
-        bool idle = state.Mode == ViewerMode.ActiveOrder && state.CandidateCount == 0 &&
+        bool idle = state.Mode == ViewerMode.Automatic && state.CandidateCount == 0 &&
                     state.Status.StartsWith("Waiting for link", StringComparison.Ordinal);
         bool keepForCheck = _checkingOrder && _documentReady && IsVisible;
         if (keepForCheck)
@@ -110,11 +110,11 @@ public partial class ViewerWindow : Window
         {
             if (IsVisible) HideViewer();
         }
-        bool loadingSameReadyDocument = state.Mode == ViewerMode.ManualLink && _documentReady &&
+        bool loadingSameReadyDocument = state.Mode == ViewerMode.Manual && _documentReady &&
             state.Status.StartsWith("Loading", StringComparison.Ordinal);
         if (!string.Equals(_url, state.Url, StringComparison.Ordinal) || loadingSameReadyDocument ||
             (_navigationFailed && state.Status.StartsWith("Loading", StringComparison.Ordinal)))
-            _ = SetUrlAsync(state.Url, allowRetained: state.Mode == ViewerMode.ActiveOrder &&
+            _ = SetUrlAsync(state.Url, allowRetained: state.Mode == ViewerMode.Automatic &&
                 !loadingSameReadyDocument && !_navigationFailed);
         else if (!idle && !state.InteractionBlocked && state.Url is not null && !IsVisible)
         {
