@@ -17,7 +17,7 @@ public enum WmsMode { ShipHero, General }
 /// </summary>
 public static class SettingsStore
 {
-    private static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OBDAVIO-i", "Packing Viewer");
+    internal static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OBDAVIO-i", "Packing Viewer");
     private static readonly string FilePath = Path.Combine(Folder, "settings.json");
     private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
     private static readonly string WmsPath = Path.Combine(Folder, "wms.json");

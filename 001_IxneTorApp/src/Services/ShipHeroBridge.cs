@@ -16,6 +16,8 @@ namespace IxneTor.App.Services;
 /// </summary>
 internal sealed class ShipHeroBridge : IDisposable
 {
+    /// <summary>The origin of the ShipHero page that runs the script and connects here.</summary>
+    public const string PageOrigin = "https://shipping.shiphero.com";
     static readonly JsonSerializerOptions JsonOptions = new()
     {
         PropertyNameCaseInsensitive = true
@@ -62,7 +64,7 @@ internal sealed class ShipHeroBridge : IDisposable
         return reader.ReadToEnd().Replace(
             "__PACKEM_BRIDGE_CONFIG__",
             JsonSerializer.Serialize(new { endpoint = Endpoint,
-                origin = "https://shipping.shiphero.com",
+                origin = PageOrigin,
                 origins = _origins }),
             StringComparison.Ordinal);
     }
@@ -126,9 +128,9 @@ internal sealed class ShipHeroBridge : IDisposable
                 }).GroupBy(header => header.Key, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.Last().Value,
                     StringComparer.OrdinalIgnoreCase);
-            // Answers 403 unless this is a GET to the exact path over HTTP/1.1 with an Origin that
-            // passes the policy and is in the allowed list after AppendPort. The Upgrade headers,
-            // version 13 and the key must also check out. A 16-byte key encodes to 24 base64
+            // Answers 403 unless this is a GET to the exact path over HTTP/1.1 from the ShipHero
+            // page, whose Origin must normalize to PageOrigin. The Upgrade headers, version 13 and
+            // the key must also check out. A 16-byte key encodes to 24 base64
             // characters ending in "==".
             if (headers.Keys.Count(name => name.Equals(
                     "Origin", StringComparison.OrdinalIgnoreCase)) != 1
@@ -137,11 +139,9 @@ internal sealed class ShipHeroBridge : IDisposable
                     "GET", StringComparison.Ordinal)
                 || requestLine[1] != _path
                 || !requestLine[2].Equals("HTTP/1.1", StringComparison.OrdinalIgnoreCase)
-                || !_policy.IsSafeExact(
-                    _policy.AppendPort(headers.GetValueOrDefault("Origin", "")))
-                || !_origins.Contains(
-                    _policy.AppendPort(headers.GetValueOrDefault("Origin", "")),
-                    StringComparer.Ordinal)
+                || !ViewerUrlPolicy.TryNormalizeOrigin(
+                    headers.GetValueOrDefault("Origin", ""), out var origin)
+                || origin != PageOrigin
                 || !headers.GetValueOrDefault("Connection", "").Split(',').Any(
                     value => value.Trim().Equals("Upgrade", StringComparison.OrdinalIgnoreCase))
                 || !string.Equals(headers.GetValueOrDefault("Upgrade"),
@@ -190,7 +190,7 @@ internal sealed class ShipHeroBridge : IDisposable
             using var session = WebSocket.CreateFromStream(
                 stream, isServer: true, subProtocol: null,
                 keepAliveInterval: TimeSpan.FromSeconds(30));
-            var protocol = new ShipHeroProtocol();
+            var protocol = new ShipHeroProtocol(_policy);
             // The receive buffer is larger than one read needs. The size limit is enforced on the
             // whole assembled message below.
             var payload = new byte[70 * 1024];
@@ -237,8 +237,10 @@ internal sealed class ShipHeroBridge : IDisposable
                     {
                         // Malformed JSON closes with InvalidPayloadData. A null observation
                         // publishes nothing.
-                        observation = protocol.Accept(
-                            text, ShipHeroIdentity.Read(JsonDocument.Parse(text)));
+                        observation = JsonSerializer.Deserialize<ShipHeroMessage>(
+                            text, JsonOptions) is { } received
+                            && protocol.TryAccept(received, out var accepted)
+                                ? accepted : null;
                     }
                     catch (JsonException)
                     {
