@@ -81,7 +81,7 @@ public partial class App : Application
         bool anchor = !background && e.Args.Contains("--support", StringComparer.Ordinal);
         bool general = !background && e.Args.Contains("--generic-uia", StringComparer.Ordinal);
         bool wmsTraceRequested = shipHero && !e.Args.Contains("--support", StringComparer.Ordinal);
-        MainWindow main = new(settings, shipHero, shipHero, wmsTraceRequested, startVisible: !shipHero && !anchor && !general);
+        MainWindow main = new(settings, shipHero, shipHero, wmsTraceRequested, rememberGeneralWindow: !shipHero && !anchor && !general);
         MainWindow = main;
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         // Support and generic sessions leave start-at-sign-in untouched and report success.

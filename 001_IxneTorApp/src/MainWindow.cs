@@ -956,7 +956,7 @@ public partial class MainWindow : Window
         _stationOperating = true;
         try
         {
-            var dialog = new WindowPickerWindow(shipHeroOnly: true) { Owner = this };
+            var dialog = new WindowPickerWindow(stationMode: true) { Owner = this };
             if (dialog.ShowDialog() != true || dialog.SelectedWindow is not { } selected)
             {
                 if (!WorkstationProfile.IsConfigured(_settings))
@@ -1545,15 +1545,15 @@ public partial class MainWindow : Window
             // the cap surfaces as a truncated, incomplete read.
             var request = new ScanRequest(
                 _target.Handle,
-                MaximumNodes: 400,
-                MaximumDepth: 24,
+                MaxNodes: 400,
+                MaxDepth: 24,
                 _scopeAutomationId,
                 _scopeControlType,
-                ReturnControls: false,
+                CollectControls: false,
                 RequireRegion: _regionEstablished,
-                PreviousRuntime: 0,
+                RequestId: 0,
                 TargetVersion: targetVersion,
-                SkipIfUnchanged: false);
+                ReadWindowText: false);
             // No timeout is set here. The restart button and cancellation are the only way to end
             // a read that hangs.
             var response = await ScannerProcessClient.ScanAsync(
@@ -1606,7 +1606,7 @@ public partial class MainWindow : Window
             // item resources, never a second outstanding order.
             var urls = response.Text
                 .SelectMany(source => response.RegionRead
-                    ? _policy.ExtractInstruction(source)
+                    ? _policy.Extract(source)
                     : _policy.Extract(source))
                 .Distinct(StringComparer.Ordinal)
                 .ToArray();
@@ -1736,7 +1736,7 @@ public partial class MainWindow : Window
                     return;
                 }
                 var confirmedUrls = confirmation.Text
-                    .SelectMany(source => _policy.ExtractInstruction(source))
+                    .SelectMany(source => _policy.Extract(source))
                     .Distinct(StringComparer.Ordinal)
                     .ToArray();
                 var confirmedObservation = !confirmation.Success || confirmation.ScopeMissing
@@ -2156,15 +2156,15 @@ public partial class MainWindow : Window
             response = await ScannerProcessClient.ScanAsync(
                 new ScanRequest(
                     target.Handle,
-                    MaximumNodes: 400,
-                    MaximumDepth: 24,
-                    AutomationId: null,
-                    ControlType: null,
-                    ReturnControls: true,
+                    MaxNodes: 400,
+                    MaxDepth: 24,
+                    ScopeAutomationId: null,
+                    ScopeControlType: null,
+                    CollectControls: true,
                     RequireRegion: false,
-                    PreviousRuntime: 0,
+                    RequestId: 0,
                     TargetVersion: version,
-                    SkipIfUnchanged: false),
+                    ReadWindowText: false),
                 Timeout.InfiniteTimeSpan,
                 pickerCancellation.Token);
         }

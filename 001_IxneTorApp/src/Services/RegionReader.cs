@@ -100,7 +100,7 @@ internal sealed class RegionReader : IDisposable
         }
         var truncated = false;
         var providerFault = false;
-        var controls = Array.Empty<ScanControl>();
+        IReadOnlyList<ScanControl> controls = Array.Empty<ScanControl>();
         if (_region is null)
         {
             _window = AutomationElement.FromHandle((nint)request.WindowHandle);

@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace IxneTor.App.Services;
 
 public sealed record WindowEntry(
-    long Handle, uint ProcessId, string Title, string ProcessName)
+    nint Handle, uint ProcessId, string Title, string ProcessName)
 {
     public override string ToString() =>
         $"{Title}  —  {ProcessName} (PID {ProcessId})";

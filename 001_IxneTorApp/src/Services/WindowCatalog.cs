@@ -29,7 +29,7 @@ public static class WindowCatalog
             catch { name = "Application"; }
             if (name.Equals("OBDAVIO-i-Packing-Viewer", StringComparison.OrdinalIgnoreCase)) return true;
             var title = string.IsNullOrWhiteSpace(builder.ToString()) ? "(Untitled window)" : builder.ToString();
-            windows.Add(new WindowEntry(hwnd.ToInt64(), pid, title, name));
+            windows.Add(new WindowEntry(hwnd, pid, title, name));
             return true;
         }, IntPtr.Zero);
         return windows.OrderBy(window => window.Title, StringComparer.CurrentCultureIgnoreCase).ToArray();

@@ -1,8 +1,18 @@
+using System.IO;
 using System.Windows;
 using Drawing = System.Drawing;
 using WinForms = System.Windows.Forms;
 
 namespace IxneTor.App.Services;
+
+/// <summary>What the controller needs of the tray icon.</summary>
+public interface IWorkstationTray : IDisposable
+{
+    event Action? OpenRequested;
+    event Action? ExitRequested;
+    void SetAttention(bool attention);
+    void Notify(string title, string message);
+}
 
 /// <summary>Packem tray indicator for background mode.</summary>
 public sealed class WorkstationTray : IWorkstationTray, IDisposable

@@ -1,0 +1,58 @@
+using System.Windows;
+using System.Windows.Controls;
+using IxneTor.App.Controls;
+using IxneTor.App.Services;
+
+namespace IxneTor.App.Windows;
+
+/// <summary>
+/// The customer's settings in plain General mode: the WMS window to follow, which is remembered,
+/// and the packing station key.
+/// </summary>
+internal sealed class CustomerSettingsWindow : Window
+{
+    private readonly ListBox _windows = new() { Height = 180, Margin = new Thickness(0, 0, 0, 10) };
+    internal WindowEntry? SelectedWindow => _windows.SelectedItem as WindowEntry;
+    internal string StationKey { get; private set; } = string.Empty;
+
+    internal CustomerSettingsWindow(ViewerSettings settings, WindowEntry? target)
+    {
+        Title = "Settings";
+        Width = 640;
+        Height = 520;
+        MinWidth = 480;
+        MinHeight = 440;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        var root = new DockPanel { Margin = new Thickness(14) };
+        BrandChrome.AddHeader(this, root, "Settings", "Choose your WMS window and packing station key");
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+        var save = new Button { Content = "Save" };
+        BrandChrome.MakePrimary(this, save);
+        buttons.Children.Add(new Button { Content = "Cancel", IsCancel = true, MinWidth = 80 });
+        buttons.Children.Add(save);
+        DockPanel.SetDock(buttons, Dock.Bottom);
+        root.Children.Add(buttons);
+        var form = new StackPanel();
+        var windows = WindowCatalog.GetVisibleWindows();
+        _windows.ItemsSource = windows;
+        _windows.SelectedItem = windows.FirstOrDefault(window => window.Handle == target?.Handle);
+        form.Children.Add(new Label { Content = "WMS window", Target = _windows, Padding = new Thickness(0, 0, 0, 6) });
+        form.Children.Add(_windows);
+        var key = new PasswordBox { Password = settings.StationKey, Padding = new Thickness(7, 3, 7, 3), MinHeight = 30 };
+        form.Children.Add(new Label { Content = "Packing station key", Target = key, Padding = new Thickness(0, 0, 0, 6) });
+        form.Children.Add(key);
+        form.Children.Add(new TextBlock
+        {
+            Text = "With a key, orders without a link on screen are looked up by their order number.",
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 8, 0, 0)
+        });
+        root.Children.Add(form);
+        save.Click += (_, _) =>
+        {
+            StationKey = key.Password.Trim();
+            DialogResult = true;
+        };
+        Content = root;
+    }
+}
