@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using IxneTor.App.Controls;
 using IxneTor.App.Services;
 
 namespace IxneTor.App.Windows;
@@ -9,29 +8,15 @@ namespace IxneTor.App.Windows;
 /// The customer's settings in plain General mode: the WMS window to follow, which is remembered,
 /// and the packing station key.
 /// </summary>
-internal sealed class CustomerSettingsWindow : Window
+internal sealed class CustomerSettingsWindow : DialogWindow
 {
     private readonly ListBox _windows = new() { Height = 180, Margin = new Thickness(0, 0, 0, 10) };
     internal WindowEntry? SelectedWindow => _windows.SelectedItem as WindowEntry;
     internal string StationKey { get; private set; } = string.Empty;
 
     internal CustomerSettingsWindow(ViewerSettings settings, WindowEntry? target)
+        : base("Settings", "Choose your WMS window and packing station key", "Save", 640, 520)
     {
-        Title = "Settings";
-        Width = 640;
-        Height = 520;
-        MinWidth = 480;
-        MinHeight = 440;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        var root = new DockPanel { Margin = new Thickness(14) };
-        BrandChrome.AddHeader(this, root, "Settings", "Choose your WMS window and packing station key");
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-        var save = new Button { Content = "Save" };
-        BrandChrome.MakePrimary(this, save);
-        buttons.Children.Add(new Button { Content = "Cancel", IsCancel = true, MinWidth = 80 });
-        buttons.Children.Add(save);
-        DockPanel.SetDock(buttons, Dock.Bottom);
-        root.Children.Add(buttons);
         var form = new StackPanel();
         var windows = WindowCatalog.GetVisibleWindows();
         _windows.ItemsSource = windows;
@@ -47,12 +32,11 @@ internal sealed class CustomerSettingsWindow : Window
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 8, 0, 0)
         });
-        root.Children.Add(form);
-        save.Click += (_, _) =>
+        Root.Children.Add(form);
+        Primary.Click += (_, _) =>
         {
             StationKey = key.Password.Trim();
             DialogResult = true;
         };
-        Content = root;
     }
 }
