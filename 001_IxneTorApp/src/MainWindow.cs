@@ -1601,13 +1601,10 @@ public partial class MainWindow : Window
                     _timer.Interval = ScopedScanInterval;
                 }
             }
-            // Instructions take priority: a page carrying a /packing-instruction/
-            // link is the current order; its product-label and asset links are
-            // item resources, never a second outstanding order.
+            // Region and whole-window reads pass the same link policy: only packing view links
+            // of an allowed origin count.
             var urls = response.Text
-                .SelectMany(source => response.RegionRead
-                    ? _policy.Extract(source)
-                    : _policy.Extract(source))
+                .SelectMany(source => _policy.Extract(source))
                 .Distinct(StringComparer.Ordinal)
                 .ToArray();
             _statusDetail = null;
