@@ -51,12 +51,18 @@ public sealed class TrackingStateMachine(TimeSpan confirmationWindow, int requir
     public TrackingSnapshot SetMode(ViewerMode mode, DateTimeOffset now)
     {
         _mode = mode;
+        Forget();
+        return Snapshot;
+    }
+
+    /// <summary>No link, no candidates, and no pending count or chosen link.</summary>
+    private void Forget()
+    {
         Show(null, false, Waiting);
         _candidateCount = 0;
         LastCandidates = [];
         _pending = _selected = null;
         _sightings = 0;
-        return Snapshot;
     }
 
     public TrackingSnapshot ApplyScan(long generation, IReadOnlyList<string>? urls, DateTimeOffset now)
@@ -111,11 +117,7 @@ public sealed class TrackingStateMachine(TimeSpan confirmationWindow, int requir
                 }
                 break;
             case ObservationKind.NoLink:
-                Show(null, false, Waiting);
-                _candidateCount = 0;
-                LastCandidates = [];
-                _pending = _selected = null;
-                _sightings = 0;
+                Forget();
                 break;
             case ObservationKind.IncompleteRead:
                 _status = "Scan incomplete";
