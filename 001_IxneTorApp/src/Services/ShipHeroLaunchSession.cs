@@ -27,13 +27,12 @@ internal sealed class ShipHeroLaunchSession : IDisposable
     public uint ProcessId { get; }
     public int Port { get; }
 
-    public bool IsAlive
+    public bool IsAlive => Running(_process);
+
+    private static bool Running(Process process)
     {
-        get
-        {
-            try { _process.Refresh(); return !_process.HasExited; }
-            catch (InvalidOperationException) { return false; }
-        }
+        try { process.Refresh(); return !process.HasExited; }
+        catch (InvalidOperationException) { return false; }
     }
 
     private sealed record SessionState(int ProcessId, long StartTicks, int Port);
@@ -131,12 +130,7 @@ internal sealed class ShipHeroLaunchSession : IDisposable
         using (process)
         {
             return await NormalProcessClose.WaitAsync(
-                () =>
-                {
-                    try { process.Refresh(); return !process.HasExited; }
-                    catch (InvalidOperationException) { return false; }
-                },
-                process.CloseMainWindow, TimeSpan.FromSeconds(10), token);
+                () => Running(process), process.CloseMainWindow, TimeSpan.FromSeconds(10), token);
         }
     }
 
