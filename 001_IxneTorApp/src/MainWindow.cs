@@ -1637,11 +1637,12 @@ public partial class MainWindow : Window
                         ? full.Text
                         : [];
                 }
+                var previousOrder = _lookupOrder;
                 var lookup = LookUpOrderAsync(lookupTexts, cancellation.Token);
-                // A lookup still in flight means the screen has moved on. The observation is
-                // invalidated now so the old preview is not shown as current while the network
-                // answers.
-                if (!lookup.IsCompleted)
+                // A lookup still in flight for another order than before means the screen has
+                // moved on. The observation is invalidated now so the old preview is not shown as
+                // current while the network answers; a refresh of the same order keeps it.
+                if (!lookup.IsCompleted && _lookupOrder != previousOrder)
                 {
                     var invalidated = _tracking.InvalidateObservation(MonotonicClock.Now);
                     UpdateStatus(invalidated);

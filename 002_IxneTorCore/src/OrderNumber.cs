@@ -27,20 +27,24 @@ public static class OrderNumber
 
     /// <summary>
     /// The one order number in the texts, or null when there is none or when two different ones
-    /// are shown, since the screen then does not say which order is current.
+    /// are shown, since the screen then does not say which order is current. With the default
+    /// pattern, numbers labelled "Order" win, and a bare "#" number (such as "Box #2 of 3") counts
+    /// only when no labelled one is shown.
     /// </summary>
     public static string? Find(IEnumerable<string> texts, Regex pattern)
     {
-        string? found = null;
-        foreach (var text in texts)
+        var matches = texts.SelectMany(text => pattern.Matches(text)).ToList();
+        if (pattern == Default && matches.Any(match => !match.Value.StartsWith('#')))
         {
-            foreach (Match match in pattern.Matches(text))
-            {
-                var value = (match.Groups.Count > 1 ? match.Groups[1].Value : match.Value).Trim();
-                if (value.Length == 0) continue;
-                if (found is null) found = value;
-                else if (Normalize(found) != Normalize(value)) return null;
-            }
+            matches.RemoveAll(match => match.Value.StartsWith('#'));
+        }
+        string? found = null;
+        foreach (var match in matches)
+        {
+            var value = (match.Groups.Count > 1 ? match.Groups[1].Value : match.Value).Trim();
+            if (value.Length == 0) continue;
+            if (found is null) found = value;
+            else if (Normalize(found) != Normalize(value)) return null;
         }
         return found;
     }

@@ -99,11 +99,13 @@ public class CoreLookupTests
         Assert.Equal(expected, OrderNumber.Find([text], OrderNumber.PatternFor("")));
 
     [Fact]
-    public void Two_different_orders_give_none_but_one_order_in_two_forms_is_found()
+    public void Labelled_order_beats_a_bare_number_and_two_different_of_a_kind_give_none()
     {
         var pattern = OrderNumber.PatternFor("");
-        Assert.Null(OrderNumber.Find(["Order #1234", "#5678"], pattern));
-        Assert.Equal("ab-1", OrderNumber.Find(["Order: ab-1", "#AB-1"], pattern));
+        Assert.Equal("1234", OrderNumber.Find(["Order #1234", "Box #2 of 3"], pattern));
+        Assert.Null(OrderNumber.Find(["Scan #1234", "Box #2 of 3"], pattern));
+        Assert.Null(OrderNumber.Find(["Order #1234", "Order #5678"], pattern));
+        Assert.Equal("ab-1", OrderNumber.Find(["Order: ab-1", "Order #AB-1"], pattern));
     }
 
     [Fact]
