@@ -10,7 +10,7 @@ namespace IxneTor.App.Windows;
 /// </summary>
 internal sealed class CustomerSettingsWindow : DialogWindow
 {
-    private readonly ListBox _windows = new() { Height = 180, Margin = new Thickness(0, 0, 0, 10) };
+    private readonly ListBox _windows = new() { Height = 180 };
     internal WindowEntry? SelectedWindow => _windows.SelectedItem as WindowEntry;
     internal string StationKey { get; private set; } = string.Empty;
 
@@ -21,11 +21,8 @@ internal sealed class CustomerSettingsWindow : DialogWindow
         var windows = WindowCatalog.GetVisibleWindows();
         _windows.ItemsSource = windows;
         _windows.SelectedItem = windows.FirstOrDefault(window => window.Handle == target?.Handle);
-        form.Children.Add(new Label { Content = "WMS window", Target = _windows, Padding = new Thickness(0, 0, 0, 6) });
-        form.Children.Add(_windows);
-        var key = new PasswordBox { Password = settings.StationKey, Padding = new Thickness(7, 3, 7, 3), MinHeight = 30 };
-        form.Children.Add(new Label { Content = "Packing station key", Target = key, Padding = new Thickness(0, 0, 0, 6) });
-        form.Children.Add(key);
+        Field(form, "WMS window", _windows);
+        var key = Field(form, "Packing station key", new PasswordBox { Password = settings.StationKey, Padding = new Thickness(7, 3, 7, 3), MinHeight = 30 });
         form.Children.Add(new TextBlock
         {
             Text = "With a key, orders without a link on screen are looked up by their order number.",
