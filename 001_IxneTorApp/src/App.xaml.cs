@@ -17,7 +17,7 @@ public partial class App : Application
         {
             try { Environment.ExitCode = await (e.Args.Contains("--scan-worker") ? UiAutomationScanner.RunPersistentWorkerAsync() : UiAutomationScanner.RunWorkerAsync()); }
             catch { Environment.ExitCode = 2; }
-            Shutdown();
+            Shutdown(Environment.ExitCode);
             return;
         }
 

@@ -185,7 +185,19 @@ public partial class MainWindow : Window
                 saved.DefaultTitleFingerprint = RequiresWindowTitle(selected.ProcessName)
                     ? WindowTitleFingerprint(selected.Title) : string.Empty;
             }
-            await SettingsStore.SaveAsync(saved, storagePath);
+            try
+            {
+                await SettingsStore.SaveAsync(saved, storagePath);
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            {
+                // Nothing unsaved is applied, so the stored and in-memory settings stay alike.
+                if (!_closing)
+                {
+                    StatusText.Text = "The settings could not be saved. Check that your Windows account can save application settings.";
+                }
+                return;
+            }
             // The save is awaited, so the window may have closed in the meantime. After that no
             // controls or state are touched.
             if (_closing)
@@ -2168,6 +2180,14 @@ public partial class MainWindow : Window
         }
         catch (OperationCanceledException)
         {
+            return;
+        }
+        catch (Exception error) when (error is not OutOfMemoryException)
+        {
+            if (!_closing && version == _targetVersion)
+            {
+                StatusText.Text = "The controls could not be read. Select the packing note again.";
+            }
             return;
         }
         finally

@@ -330,7 +330,7 @@ internal sealed class RegionReader : IDisposable
             if (string.IsNullOrWhiteSpace(value)) return;
             // Text over 16,000 characters, or ending in an ellipsis, is treated as cut off by the
             // provider.
-            if (value.Length > 16_000 || value.Contains('…') || value.EndsWith("...", StringComparison.Ordinal)) truncated = true;
+            if (value.Length > 16_000 || value.EndsWith('…') || value.EndsWith("...", StringComparison.Ordinal)) truncated = true;
             texts.Add(value.Length > 16_000 ? value[..16_000] : value);
         }
     }

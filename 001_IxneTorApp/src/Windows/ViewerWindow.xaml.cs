@@ -371,7 +371,7 @@ public partial class ViewerWindow : Window
             }
             if (!_policy.TryValidate(value, out string safeUrl))
             {
-                NavigationFailed?.Invoke(value);
+                FailNavigation();
                 return;
             }
             RequestIdText.Text = "Request ID: " + Uri.UnescapeDataString(new Uri(safeUrl).AbsolutePath.Split('/').Last());
