@@ -1,7 +1,6 @@
 using System.Text;
 using Diag = System.Diagnostics;
 using Env = System.Environment;
-using System.Threading;
 
 namespace IxneTor.App.Services;
 

@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Windows;
 using System.Windows.Automation;
-using IxneTor.Core;
 
 namespace IxneTor.App.Services;
 

@@ -1,9 +1,7 @@
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Text.Json;
-using System.Threading.Tasks;
 using System.Windows.Automation;
 
 namespace IxneTor.App.Services;
