@@ -1,6 +1,6 @@
+using System.Diagnostics;
 using System.Text;
-using Diag = System.Diagnostics;
-using Env = System.Environment;
+using IxneTor.App.Windows;
 
 namespace IxneTor.App.Services;
 
@@ -37,9 +37,9 @@ internal sealed class ControllerInstance : IDisposable
         for (int attempt = 0; attempt < 15; attempt++)
         {
             var running = new HashSet<uint>();
-            foreach (var candidate in Diag::Process.GetProcessesByName("OBDAVIO-i-Packing-Viewer"))
+            foreach (var candidate in Process.GetProcessesByName("OBDAVIO-i-Packing-Viewer"))
                 using (candidate)
-                    if (candidate.Id != Env.ProcessId)
+                    if (candidate.Id != Environment.ProcessId)
                         running.Add((uint)candidate.Id);
             IntPtr found = IntPtr.Zero;
             NativeMethods.EnumWindows((handle, _) =>
@@ -49,9 +49,8 @@ internal sealed class ControllerInstance : IDisposable
                 var title = new StringBuilder(256);
                 NativeMethods.GetWindowText(handle, title, title.Capacity);
                 string text = title.ToString();
-                // These titles must match the windows of the running copy, including
-                // WmsPickerWindow.PickerTitle.
-                if (text == @"obdavio-i packing viewer — Workstation setup" || text.StartsWith("obdavio-i packing viewer 1.", StringComparison.Ordinal)
+                // These titles must match the windows of the running copy.
+                if (text == WmsPickerWindow.PickerTitle || text.StartsWith("obdavio-i packing viewer 1.", StringComparison.Ordinal)
                     || text.StartsWith("Packem Workstation", StringComparison.Ordinal) || text.EndsWith("— support", StringComparison.Ordinal))
                 {
                     found = handle;

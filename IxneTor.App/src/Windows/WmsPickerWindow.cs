@@ -10,8 +10,7 @@ namespace IxneTor.App.Windows;
 internal sealed class WmsPickerWindow : Window
 {
     /// <summary>
-    /// ControllerInstance matches this exact title to find and wake a running setup window, so both
-    /// must change together.
+    /// ControllerInstance matches this exact title to find and wake a running setup window.
     /// </summary>
     internal const string PickerTitle = "obdavio-i packing viewer — Workstation setup";
     internal string? EnteredName { get; private set; }
