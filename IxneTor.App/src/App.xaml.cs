@@ -78,15 +78,15 @@ public partial class App : Application
         }
         bool shipHero = mode == WmsMode.ShipHero;
 
-        bool anchor = !background && e.Args.Contains("--support", StringComparer.Ordinal);
+        bool support = !background && e.Args.Contains("--support", StringComparer.Ordinal);
         bool general = !background && e.Args.Contains("--generic-uia", StringComparer.Ordinal);
-        bool wmsTraceRequested = shipHero && !e.Args.Contains("--support", StringComparer.Ordinal);
-        MainWindow main = new(settings, shipHero, shipHero, wmsTraceRequested, rememberGeneralWindow: !shipHero && !anchor && !general);
+        bool workstationMode = shipHero && !e.Args.Contains("--support", StringComparer.Ordinal);
+        MainWindow main = new(settings, shipHero, shipHero, workstationMode, rememberGeneralWindow: !shipHero && !support && !general);
         MainWindow = main;
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         // Support and generic sessions leave start-at-sign-in untouched and report success.
-        bool run = anchor || general || SignInStartup.ApplyPreference(settings.StartWithWindows, executable);
-        if (anchor || general) { main.SetStartupRegistrationResult(run); main.Show(); return; }
+        bool startupRegistered = support || general || SignInStartup.ApplyPreference(settings.StartWithWindows, executable);
+        if (support || general) { main.SetStartupRegistrationResult(startupRegistered); main.Show(); return; }
 
         WorkstationTray? tray = null;
         try
@@ -108,7 +108,7 @@ public partial class App : Application
         // Closing the main window still ends the app unless a shutdown is already underway, such
         // as a session end.
         main.Closed += (_, _) => { if (!Dispatcher.HasShutdownStarted) Shutdown(); };
-        main.SetStartupRegistrationResult(run);
+        main.SetStartupRegistrationResult(startupRegistered);
         try { await main.StartResidentAsync(); }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {

@@ -10,7 +10,7 @@ namespace IxneTor.App.Services;
 /// </summary>
 internal sealed class RegionReader : IDisposable
 {
-    private readonly Action<long, long> onChanged;
+    private readonly Action<long, long> _onChanged;
     private AutomationElement? _region;
     private AutomationElement? _mirrorRegion;
     private AutomationElement? _window;
@@ -31,7 +31,7 @@ internal sealed class RegionReader : IDisposable
         "PackingInstruction", "PackingInstructions", "packing_instruction", "packing-instruction",
         "OrderNotes", "InstructionNote"
     };
-    public RegionReader(Action<long, long> changed) { onChanged = changed; }
+    public RegionReader(Action<long, long> changed) { _onChanged = changed; }
 
     private static string InstructionName(string name) =>
         name.Trim().Trim('"', '“', '”').Trim();
@@ -300,10 +300,10 @@ internal sealed class RegionReader : IDisposable
                 if (collectText)
                 {
                     Add(name);
-                    if (element.TryGetCachedPattern(ValuePattern.Pattern, out var p1) && p1 is ValuePattern vp)
-                        Add(vp.Cached.Value);
-                    else if (element.TryGetCachedPattern(TextPattern.Pattern, out var p2) && p2 is TextPattern tp)
-                        Add(tp.DocumentRange.GetText(16_001));
+                    if (element.TryGetCachedPattern(ValuePattern.Pattern, out var valuePattern) && valuePattern is ValuePattern value)
+                        Add(value.Cached.Value);
+                    else if (element.TryGetCachedPattern(TextPattern.Pattern, out var textPattern) && textPattern is TextPattern text)
+                        Add(text.DocumentRange.GetText(16_001));
                 }
                 // At the depth limit, children are not walked; if any exist, the result is marked
                 // truncated.
@@ -426,7 +426,7 @@ internal sealed class RegionReader : IDisposable
         {
             if (rediscover) Interlocked.Exchange(ref _rediscover, 1);
             var version = Interlocked.Increment(ref _changes);
-            onChanged(targetVersion, version);
+            _onChanged(targetVersion, version);
         }
         try
         {

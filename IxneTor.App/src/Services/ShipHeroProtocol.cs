@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using IxneTor.Core;
 
 namespace IxneTor.App.Services;
 
@@ -9,13 +10,13 @@ internal sealed record ShipHeroObservation(string Kind, IReadOnlyList<string> Ur
 internal sealed class ShipHeroProtocol
 {
     static readonly HashSet<string> Kinds = new(StringComparer.Ordinal) { "candidate", "multiple", "no-link", "missing", "unrecognized", "ambiguous", "incomplete", "hidden", "fault" };
-    readonly IxneTor.Core.ViewerUrlPolicy policy;
+    readonly ViewerUrlPolicy _policy;
     string? _page;
     long _sequence, _revision;
     string? _signature;
     bool _candidateSeen;
     public const int MaxPayloadBytes = 64 * 1024;
-    public ShipHeroProtocol(IxneTor.Core.ViewerUrlPolicy policy) => this.policy = policy;
+    public ShipHeroProtocol(ViewerUrlPolicy policy) => _policy = policy;
 
     /// <summary>The RFC 6455 Sec-WebSocket-Accept value for a client's key.</summary>
     public static string WebSocketAccept(string key) =>
@@ -31,7 +32,7 @@ internal sealed class ShipHeroProtocol
         // One bad URL rejects the whole message, and each URL must already be in canonical form
         // and end in a hyphenated GUID segment, so no partial list is ever kept.
         foreach (var candidate in message.Urls)
-            if (candidate == null || candidate.Length > 2048 || !policy.TryValidate(candidate, out var canonical) || candidate != canonical || !Guid.TryParseExact(new Uri(candidate).AbsolutePath.Split('/').Last(), "D", out _)) return false;
+            if (candidate == null || candidate.Length > 2048 || !_policy.TryValidate(candidate, out var canonical) || candidate != canonical || !Guid.TryParseExact(new Uri(candidate).AbsolutePath.Split('/').Last(), "D", out _)) return false;
             else urls.Add(canonical);
         var ordered = urls.Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToArray();
         // "candidate" needs exactly one distinct URL, "multiple" needs two or more, and every
