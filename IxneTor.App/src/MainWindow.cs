@@ -16,7 +16,6 @@ namespace IxneTor.App;
 
 public partial class MainWindow : Window
 {
-    private const int OpenControllerMessage = 32864;
     private const uint GaRoot = 2;
     private static readonly HashSet<string> BrowserProcesses = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -246,8 +245,7 @@ public partial class MainWindow : Window
         {
             throw new InvalidOperationException("The background tray is already enabled.");
         }
-        var helper = new WindowInteropHelper(this);
-        var handle = helper.EnsureHandle();
+        var handle = new WindowInteropHelper(this).EnsureHandle();
         _residentSource = HwndSource.FromHwnd(handle) ??
             throw new InvalidOperationException("Controller window unavailable.");
         _residentSource.AddHook(ResidentMessage);
@@ -378,7 +376,7 @@ public partial class MainWindow : Window
     /// </summary>
     private nint ResidentMessage(nint hwnd, int message, nint wParam, nint lParam, ref bool handled)
     {
-        if (message == OpenControllerMessage)
+        if (message == ControllerInstance.WakeMessage)
         {
             handled = true;
             ShowController();
@@ -737,7 +735,7 @@ public partial class MainWindow : Window
                 opening.Elapsed < TimeSpan.FromSeconds(30))
             {
                 var windows = WindowCatalog.GetVisibleWindows()
-                    .Where(window => (uint)window.ProcessId == _shipHeroSession.ProcessId)
+                    .Where(window => window.ProcessId == _shipHeroSession.ProcessId)
                     .ToArray();
                 if (_workstationMode)
                 {
@@ -829,7 +827,7 @@ public partial class MainWindow : Window
         // The automatic source attaches only to the process this app launched or resumed, since
         // the port belongs to that session.
         if (_shipHeroSession?.IsAlive != true ||
-            (uint)_target.ProcessId != _shipHeroSession.ProcessId)
+            _target.ProcessId != _shipHeroSession.ProcessId)
         {
             _shipHeroStatus =
                 "Click Start ShipHero to connect automatically. If ShipHero is already open, exit it normally first.";
@@ -984,7 +982,7 @@ public partial class MainWindow : Window
             // If the chosen window already belongs to the resumed session, it is followed directly
             // without reconnecting.
             if (_shipHeroSession?.ProcessId is { } currentProcess &&
-                (ulong)currentProcess == selected.ProcessId)
+                currentProcess == selected.ProcessId)
             {
                 SelectTarget(selected);
                 NativeMethods.ShowWindow(selected.Handle, 9);
@@ -1545,7 +1543,7 @@ public partial class MainWindow : Window
             var request = new ScanRequest(
                 _target.Handle,
                 MaxNodes: 400,
-                MaxDepth: 24,
+                MaxDepth: ScanRequest.DepthLimit,
                 _scopeAutomationId,
                 _scopeControlType,
                 CollectControls: false,
@@ -1794,8 +1792,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task<string>
-        LookUpOrderAsync(IReadOnlyList<string> texts, CancellationToken cancellation)
+    private async Task<string> LookUpOrderAsync(IReadOnlyList<string> texts, CancellationToken cancellation)
     {
         // The order number drives both the cache key and reset. A change of normalized order
         // clears the cache, so results never cross orders.
@@ -1924,7 +1921,7 @@ public partial class MainWindow : Window
             ?? _statusDetail ?? (_target == null && snapshot.Url == null && snapshot.Mode == ViewerMode.Automatic
                 ? "Select your WMS window"
                 : ViewerStatusText.For(snapshot));
-        HelpText.Text = "" +
+        HelpText.Text =
             $"{ShortcutManager.Describe(_settings.EnterViewerKey)}: Viewer · {ShortcutManager.Describe(_settings.ReturnWmsKey)}: WMS. Check the order before sending feedback.";
         ModeText.Text = snapshot.Mode == ViewerMode.Manual
             ? _clipboardEnabled ? "Clipboard mode" : "Manual mode"
@@ -2154,7 +2151,7 @@ public partial class MainWindow : Window
                 new ScanRequest(
                     target.Handle,
                     MaxNodes: 400,
-                    MaxDepth: 24,
+                    MaxDepth: ScanRequest.DepthLimit,
                     ScopeAutomationId: null,
                     ScopeControlType: null,
                     CollectControls: true,

@@ -5,7 +5,7 @@ using Microsoft.Win32.SafeHandles;
 namespace IxneTor.App.Services;
 
 /// <summary>
-/// Owns a Win32 kill-on-close Job for the fixed WebView2 worker. This is lifecycle containment, not a
+/// Owns a Win32 kill-on-close Job for the scan worker. This is lifecycle containment, not a
 /// security sandbox.
 /// </summary>
 internal sealed class WorkerJob : IDisposable

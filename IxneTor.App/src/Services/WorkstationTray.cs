@@ -15,7 +15,7 @@ public interface IWorkstationTray : IDisposable
 }
 
 /// <summary>Packem tray indicator for background mode.</summary>
-public sealed class WorkstationTray : IWorkstationTray, IDisposable
+public sealed class WorkstationTray : IWorkstationTray
 {
     private readonly WinForms.NotifyIcon _notify;
     private readonly WinForms.ContextMenuStrip _menu;

@@ -220,7 +220,7 @@ public partial class ViewerWindow : Window
         if (!NativeMethods.IsWindow(targetWindow)) targetWindow = NativeMethods.GetForegroundWindow();
         if (!NativeMethods.IsWindow(targetWindow)) targetWindow = hwnd;
         IntPtr monitor = NativeMethods.MonitorFromWindow(targetWindow, DefaultToNearest);
-        var info = new NativeMethods.MonitorInfo { Size = global::System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.MonitorInfo>() };
+        var info = new NativeMethods.MonitorInfo { Size = Marshal.SizeOf<NativeMethods.MonitorInfo>() };
         if (!NativeMethods.GetMonitorInfo(monitor, ref info)) return;
         NativeMethods.Rect work = info.Work;
         int workWidth = work.Right - work.Left;
@@ -243,7 +243,7 @@ public partial class ViewerWindow : Window
         {
             NativeMethods.Rect card = frame;
             if (NativeMethods.DwmGetWindowAttribute(hwnd, DwmExtendedFrameBounds, out NativeMethods.Rect visible,
-                global::System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.Rect>()) == 0) card = visible;
+                Marshal.SizeOf<NativeMethods.Rect>()) == 0) card = visible;
             int cardWidth = card.Right - card.Left;
             int cardHeight = card.Bottom - card.Top;
             int visibleLeft = work.Left + (workWidth - cardWidth) / 2;
@@ -439,24 +439,7 @@ public partial class ViewerWindow : Window
         await WebView.EnsureCoreWebView2Async(environment);
         if (_closed) return;
         ConfigureCore();
-        await WebView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("""
-(() => {
-  if (location.search !== '?embed=1') return;
-  const apply = () => {
-    if (document.getElementById('obdavio-desktop-compact')) return;
-    const style = document.createElement('style');
-    style.id = 'obdavio-desktop-compact';
-    style.textContent = `
-      .info-sidebar, .guide-controls, .updates-panel, .box-rule-banner { display:none !important; }
-      .order-layout.has-updates { display:block !important; overflow:hidden !important; }
-      .updates-stage.has-updates { width:100% !important; height:100% !important; min-height:0 !important; }
-    `;
-    (document.head || document.documentElement).appendChild(style);
-  };
-  if (document.documentElement) apply();
-  else document.addEventListener('DOMContentLoaded', apply, {once:true});
-})();
-""");
+        await WebView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(ViewerPresentation.CompactStyleScript);
         _initialized = true;
         PerformanceTrace.Write("webview-initialized", durationMs: Stopwatch.GetElapsedTime(started).TotalMilliseconds);
     }
@@ -701,7 +684,7 @@ public partial class ViewerWindow : Window
         try
         {
             if (_externalOpener is not null) _externalOpener(uri.AbsoluteUri);
-            else System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+            else Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
         }
         catch { StatusText.Text = "Unable to open browser"; }
     }
