@@ -24,7 +24,7 @@ public class CoreLookupTests
     [Fact]
     public async Task Order_on_screen_is_looked_up_once_and_cached()
     {
-        // Job 4: no link on screen, a station key set, the order number found and looked up.
+        // No link on screen, a station key set, the order number found and looked up.
         var responder = Answer(HttpStatusCode.OK, """{"viewUrls":["https://api.obdavio-i.com/pack/view/abc"]}""");
         var client = new PackLookupClient(new HttpClient(responder));
         var cache = new LookupCache();

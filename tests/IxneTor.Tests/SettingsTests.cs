@@ -12,7 +12,7 @@ public sealed class SettingsTests : IDisposable
     [Fact]
     public async Task First_start_saves_the_wms_name_and_the_next_start_reads_its_mode()
     {
-        // Job 1: the name entered in the picker picks the mode.
+        // The name entered in the picker picks the mode.
         Assert.Null(await SettingsStore.LoadWmsModeAsync(PathOf("wms.json")));
         await SettingsStore.SaveWmsNameAsync("  Ship Hero-Shipping ", PathOf("wms.json"));
         Assert.Equal(WmsMode.ShipHero, await SettingsStore.LoadWmsModeAsync(PathOf("wms.json")));
@@ -82,7 +82,7 @@ public sealed class SettingsTests : IDisposable
     [Fact]
     public async Task Customer_settings_survive_a_save_and_load()
     {
-        // Job 5: the remembered window and the station key are kept across starts.
+        // The remembered window and the station key are kept across starts.
         var path = PathOf("settings.json");
         await SettingsStore.SaveAsync(new ViewerSettings
         {
@@ -112,7 +112,7 @@ public sealed class SettingsTests : IDisposable
     [Fact]
     public async Task Start_at_sign_in_preference_lives_in_the_sidecar()
     {
-        // Jobs 2 and 3: --disable-autostart saves the preference that a background start reads.
+        // --disable-autostart saves the preference that a background start reads.
         var path = PathOf("settings.json");
         await SettingsStore.SaveAsync(new ViewerSettings { StartWithWindows = true }, path);
         await SettingsStore.SaveStartupPreferenceAsync(false, path);

@@ -49,7 +49,7 @@ public sealed class ShipHeroBridgeTests : IDisposable
     [Fact]
     public async Task Page_candidate_reaches_the_viewer_through_the_bridge()
     {
-        // Job 9: the page script reports the instruction's link to the bridge.
+        // The page script reports the instruction's link to the bridge.
         var script = _bridge.SetupScript();
         Assert.DoesNotContain("__PACKEM_BRIDGE_CONFIG__", script);
         Assert.Contains(JsonSerializer.Serialize(_bridge.Endpoint), script);

@@ -22,7 +22,7 @@ public class TrackingTests
     [Fact]
     public void Link_is_followed_from_first_sighting_to_ready()
     {
-        // Job 4: a link on screen is confirmed, loaded and shown.
+        // A link on screen is confirmed, loaded and shown.
         Assert.Equal(new TrackingSnapshot(ViewerMode.Automatic, "Waiting for link", null, 0, 0, true), _tracking.Snapshot);
         var first = See(ObservationKind.Candidate, T0, A);
         Assert.Equal(new TrackingSnapshot(ViewerMode.Automatic, "Confirming link", A, 1, 1, true), first);

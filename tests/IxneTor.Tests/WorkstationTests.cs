@@ -20,7 +20,7 @@ public class WorkstationTests
     [Fact]
     public void Autostart_flags_set_and_clear_the_sign_in_entry()
     {
-        // Job 2: --enable-autostart, then --disable-autostart.
+        // --enable-autostart, then --disable-autostart.
         var store = new MemoryStore();
         Assert.True(SignInStartup.Configure(true, Exe, store));
         Assert.Equal($"\"{Exe}\" --background", store.Values[SignInStartup.ValueName]);
