@@ -1,3 +1,5 @@
+using IxneTor.Core;
+
 namespace IxneTor.App.Services;
 
 public static class ViewerPresentation
@@ -26,7 +28,7 @@ public static class ViewerPresentation
     /// The loaded document counts as the same order when it is either the canonical URL or that URL
     /// plus "?embed=1", compared exactly. Any other query string fails.
     /// </summary>
-    public static bool MatchesDocument(IxneTor.Core.ViewerUrlPolicy policy, string documentUrl, string canonicalUrl) =>
+    public static bool MatchesDocument(ViewerUrlPolicy policy, string documentUrl, string canonicalUrl) =>
         policy.TryValidate(canonicalUrl, out var canonical)
         && (string.Equals(documentUrl, canonical, StringComparison.Ordinal) || string.Equals(documentUrl, CompactUrl(canonical), StringComparison.Ordinal));
 }

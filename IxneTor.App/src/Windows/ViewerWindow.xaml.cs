@@ -689,7 +689,7 @@ public partial class ViewerWindow : Window
         catch { StatusText.Text = "Unable to open browser"; }
     }
     private void FullOverview_Click(object sender, RoutedEventArgs e)
-    { if (!_interactionBlocked && _policy.TryValidate(_url, out string ready)) OpenExternal(ready); }
+    { if (!_interactionBlocked && _policy.TryValidate(_url, out string safeUrl)) OpenExternal(safeUrl); }
     private async void Retry_Click(object sender, RoutedEventArgs e)
     {
         if (_url is null) return;
